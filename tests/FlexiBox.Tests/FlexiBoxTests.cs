@@ -73,4 +73,100 @@ public class FlexiBoxTests
         Assert.Equal(Visibility.Visible, Visible(app, "ContractButton"));
         Assert.Equal(Visibility.Visible, Visible(app, "ExpandButton"));
     }
+
+    [Fact]
+    public void ModePicksTheFirstSizeOrFallsBack()
+    {
+        Assert.Equal(100, Shown(Start("mode=large,thumb_url=thumb.png,small_url=small.png,large_url=large.png")));
+        Assert.Equal(40, Shown(Start("mode=medium,thumb_url=thumb.png,large_url=large.png")));
+        Assert.Equal(60, Shown(Start("mode=medium,small_url=small.png,large_url=large.png")));
+    }
+
+    [Fact]
+    public void PlusAndMinusStepBetweenTheSetSizes()
+    {
+        App app = Start("thumb_url=thumb.png,small_url=small.png,large_url=large.png,border=2");
+
+        HostPage.Click(app, "ExpandButton");
+        Assert.Equal(100, Shown(app));
+        Assert.Equal("104px", HtmlPage.Plugin.GetAttribute("width"));
+        Assert.Equal(Visibility.Collapsed, Visible(app, "ExpandButton"));
+        HostPage.Click(app, "ContractButton");
+        Assert.Equal(60, Shown(app));
+        HostPage.Click(app, "ContractButton");
+        Assert.Equal(40, Shown(app));
+        Assert.Equal("44px", HtmlPage.Plugin.GetAttribute("width"));
+        Assert.Equal(Visibility.Collapsed, Visible(app, "ContractButton"));
+        Assert.Equal(Visibility.Visible, Visible(app, "ExpandButton"));
+    }
+
+    [Fact]
+    public void RelativePicturesComeFromThePagesFolderAndAbsoluteOnesAsTheyAre()
+    {
+        Start($"small_url=pics/small.png?v=2,large_url={Site}elsewhere/large.png", "folder/page.html?id=7#top");
+
+        Assert.Equal(new[] { "/folder/pics/small.png?v=2", "/elsewhere/large.png" }, Asked);
+    }
+
+    [Fact]
+    public void PreloadFetchesEverySetSizeUnlessTurnedOff()
+    {
+        Start("thumb_url=thumb.png,small_url=small.png,large_url=large.png");
+        Assert.Equal(new[] { "/small.png", "/thumb.png", "/large.png" }, Asked);
+
+        App app = Start("thumb_url=thumb.png,small_url=small.png,large_url=large.png,preload=false");
+        Assert.Equal(new[] { "/small.png" }, Asked);
+        HostPage.Click(app, "ExpandButton");
+        Assert.Equal(new[] { "/small.png", "/large.png" }, Asked);
+        Assert.Equal(100, Shown(app));
+    }
+
+    [Fact]
+    public void APictureThatFailsLeavesTheErrorOrTheCurrentPicture()
+    {
+        foreach (string broken in new[] { "missing.png", "text.png" })
+        {
+            App first = Start("small_url=" + broken);
+            Assert.True(Busy(first).IsBusy);
+            Assert.Equal("Error loading image", Busy(first).BusyContent);
+        }
+
+        App app = Start("small_url=small.png,large_url=missing.png,preload=false");
+        HostPage.Click(app, "ExpandButton");
+        Assert.Equal(60, Shown(app));
+        Assert.Equal("66px", HtmlPage.Plugin.GetAttribute("width"));
+    }
+
+    [Fact]
+    public void BorderTakesItsWidthAndColour()
+    {
+        static Color BorderColor(App app) => ((SolidColorBrush)HostPage.Find<Border>(app, "border1").BorderBrush).Color;
+
+        App app = Start("border=5,border_color=Red");
+        Assert.Equal(new Thickness(5, 5, 5, 5), HostPage.Find<Border>(app, "border1").BorderThickness);
+        Assert.Equal(Color.FromArgb(255, 255, 0, 0), BorderColor(app));
+        Assert.Equal(Color.FromArgb(128, 255, 0, 0), BorderColor(Start("border_color=#80FF0000")));
+        Assert.Equal(Color.FromArgb(255, 0, 0, 0), BorderColor(Start("border_color=nocolour")));
+        Assert.Equal(Color.FromArgb(255, 51, 51, 51), BorderColor(Start("")));
+        Assert.ThrowsAny<Exception>(() => "".ToColorEx());
+    }
+
+    [Fact]
+    public void AnUnhandledErrorIsReportedToThePage()
+    {
+        Start("");
+        TextWriter error = Console.Error;
+        var page = new StringWriter();
+        Console.SetError(page);
+        try
+        {
+            Deployment.Current.Dispatcher.BeginInvoke(() => throw new InvalidOperationException("broken \"here\""));
+            Deployment.Current.Dispatcher.Run();
+        }
+        finally
+        {
+            Console.SetError(error);
+        }
+        Assert.StartsWith("throw new Error(\"Unhandled Error in Silverlight Application broken 'here'", page.ToString());
+    }
 }
