@@ -31,7 +31,7 @@ public static class HostPage
         foreach (string pair in initParams.Split(',', StringSplitOptions.RemoveEmptyEntries))
         {
             string[] keyValue = pair.Split('=', 2);
-            app.Host.InitParams[keyValue[0].Trim()] = keyValue.Length > 1 ? keyValue[1].Trim() : "";
+            app.Host.InitParams[keyValue[0]] = keyValue[1];
         }
         app.Start();
         Deployment.Current.Dispatcher.Run();
